@@ -97,7 +97,7 @@ public static class ExifReader
         }
 
         // Largest embedded preview.
-        if (kind == MediaKind.RawPhoto)
+        if (kind == MediaKind.Raw)
         {
             foreach (var d in dirs)
             {

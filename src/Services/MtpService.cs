@@ -28,7 +28,7 @@ public static class MtpService
         IEnumerable<MediaDevice> devices;
         // GetDevices is materialised once so the loop works on a fixed list; any failure while
         // enumerating yields an empty list rather than an exception.
-        try { devices = MediaDeviceManager.Instance.GetDevices()?.ToList() ?? new List<MediaDevice>(); }
+        try { devices = MediaDevice.GetDevices()?.ToList() ?? new List<MediaDevice>(); }
         catch { return rows; }
 
         foreach (var d in devices)
@@ -71,7 +71,7 @@ public static class MtpService
             // and replaces the stale entry.
             if (Connected.TryGetValue(deviceId, out var d) && d.IsConnected)
                 return d;
-            var dev = MediaDeviceManager.Instance.GetDevices()?
+            var dev = MediaDevice.GetDevices()?
                           .FirstOrDefault(x => x.DeviceId == deviceId)
                       ?? throw new IOException("The camera is no longer connected.");
             dev.Connect();

@@ -10,4 +10,4 @@ public sealed record NameOption(string Key, string Label) { public override stri
 /// <summary>
 /// IncompleteSet and SetProblem default to a complete set with no problem.
 /// </summary>
-public sealed record PlanEntry(MediaItemViewModel Item, string RelativeFolder, string FileName, string GroupLabel, bool IncompleteSet = false, string? SetProblem = null);
+public sealed record PlanEntry(MediaItemViewModel Item, string RelativeFolder, string FileName, string? GroupLabel = null, bool IncompleteSet = false, string? SetProblem = null);
