@@ -351,8 +351,9 @@ public partial class MainViewModel : ObservableObject
         }
         else
         {
-            // A selection that is still there stays; the first refresh selects the first card.
-            pick = keep is null ? (first ? cards.FirstOrDefault() : null)
+            // A selection that is still there stays; without one, a new card or, at the first
+            // refresh, the first card is selected.
+            pick = keep is null ? fresh.FirstOrDefault() ?? (first ? cards.FirstOrDefault() : null)
                  : Sources.FirstOrDefault(o => o.IsChooser ? keep.IsChooser : o.SameAs(keep));
         }
         SelectedSource = pick;
