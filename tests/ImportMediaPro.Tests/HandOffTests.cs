@@ -35,7 +35,7 @@ public class HandOffTests
             Assert.Contains($"file={Path.Combine(s.Location, "20240315", "Videos", "C0001.MP4")}\t", job);
 
             // A catalog by name needs the blank catalog first; saying so is all that happens.
-            File.Delete(LightroomService.TemplateCatalog);
+            if (LightroomService.HasTemplate) File.Delete(LightroomService.TemplateCatalog);
             s.LightroomMode = "ByCatalogName";
             s.LightroomCatalogName = "Shoot";
             Assert.Equal(["Lightroom: Set up the blank catalog first (Lightroom panel)."], MainViewModel.HandToLightroom(result, plan, s, "Card"));
