@@ -337,10 +337,8 @@ public partial class MainViewModel : ObservableObject
         if (launch is { SourcePath: not null } or { FromAutoPlay: true })
         {
             pick = launch.SourcePath is { } path
-                ? cards.FirstOrDefault(c => SamePath(c.RootPath, path)) ?? folders.FirstOrDefault(f => SamePath(f.RootPath, path))
-                  ?? new SourceOption(Path.GetFileName(path.TrimEnd('\\', '/')) is { Length: > 0 } n ? n : path, path, false)
+                ? cards.FirstOrDefault(c => SamePath(c.RootPath, path)) ?? AddFolder(path)
                 : cards.FirstOrDefault();
-            if (pick is { IsDevice: false } && !Sources.Contains(pick)) Sources.Insert(Sources.Count - 1, pick);
             _autoImport = launch.FromAutoPlay && AutoImportOnInsert && pick != null;
         }
         else if (fresh.Count > 0 && AutoImportOnInsert && !IsBusy)
@@ -361,6 +359,15 @@ public partial class MainViewModel : ObservableObject
         LoadSelected();
     }
 
+    /// <summary>A folder as a source, listed above "Choose folder…".</summary>
+    private SourceOption AddFolder(string path)
+    {
+        var option = Sources.FirstOrDefault(o => !o.IsDevice && SamePath(o.RootPath, path))
+            ?? new SourceOption(Path.GetFileName(path.TrimEnd('\\', '/')) is { Length: > 0 } n ? n : path, path, false);
+        if (!Sources.Contains(option)) Sources.Insert(Sources.Count - 1, option);
+        return option;
+    }
+
     private static string Key(SourceOption c) => c.MtpDeviceId ?? c.RootPath ?? c.Label;
 
     private static bool SamePath(string? a, string b) =>
@@ -372,8 +379,7 @@ public partial class MainViewModel : ObservableObject
         if (newValue == FolderRow)
         {
             var folder = PickFolder("Choose a folder to import from", null);
-            var option = folder is null ? null : new SourceOption(Path.GetFileName(folder.TrimEnd('\\', '/')) is { Length: > 0 } n ? n : folder, folder, false);
-            if (option != null && !Sources.Contains(option)) Sources.Insert(Sources.Count - 1, option);
+            var option = folder is null ? null : AddFolder(folder);
             // The list box is still inside its own selection change; the new selection follows it.
             _ui.InvokeAsync(() => SelectedSource = option ?? oldValue);
             return;
