@@ -112,6 +112,23 @@ public class ImportTests
     }
 
     [Fact]
+    public async Task AFileGoneFromTheCard_FailsAlone_AndTheRestIsImported()
+    {
+        var card = TestCard.NewFolder();
+        var gone = TestCard.Still(Dcim(card), "DSC00020.ARW", On(4));
+        TestCard.Still(Dcim(card), "DSC00021.ARW", On(4, 1));
+        var clip = TestCard.Clip(card, "C0020", new DateTime(2024, 5, 4, 9, 0, 0));
+        var items = Scan(card);
+        File.Delete(gone);
+        File.Delete(Path.ChangeExtension(clip, null) + "M01.XML");
+
+        var r = await Import(items, new ImportSettings { Location = TestCard.NewFolder() });
+        Assert.Equal(["Failed", "Copied", "Copied", "Failed"], r.Records.Select(x => x.Status));
+        Assert.Equal(["1 file failed to copy or did not verify."], ImportReport.Evaluate(r, items.Where(i => i.SourcePath != clip).ToList()).Reasons);
+        Assert.False(ImportReport.Evaluate(r, items.Where(i => i.SourcePath == clip).ToList()).Safe);   // its XML is missing
+    }
+
+    [Fact]
     public async Task Evaluate_NamesWhatKeepsACardUnsafe()
     {
         HistoryStore.Clear();
@@ -308,7 +325,7 @@ public class ImportTests
 
         var rec = (await Import(items, s)).Records.Single();
         Assert.Equal(Path.Combine(s.Location, "20240514", "Shoot_0001.ARW"), rec.Destination);
-        Assert.Equal(File.ReadAllBytes(items[0].SourcePath), File.ReadAllBytes(rec.Destination));   // the raw itself is untouched
+        Assert.Equal(File.ReadAllBytes(items[0].SourcePath), File.ReadAllBytes(rec.Destination!));   // the raw itself is untouched
         var d = Description(MetadataWriter.SidecarPath(rec.Destination));
         XNamespace mm = "http://ns.adobe.com/xap/1.0/mm/", xmp = "http://ns.adobe.com/xap/1.0/", dc = "http://purl.org/dc/elements/1.1/";
         Assert.Equal(("DSC00016.ARW", "3", "Ann Lee"),
