@@ -324,9 +324,10 @@ public class ImportTests
         };
 
         var rec = (await Import(items, s)).Records.Single();
-        Assert.Equal(Path.Combine(s.Location, "20240514", "Shoot_0001.ARW"), rec.Destination);
-        Assert.Equal(File.ReadAllBytes(items[0].SourcePath), File.ReadAllBytes(rec.Destination!));   // the raw itself is untouched
-        var d = Description(MetadataWriter.SidecarPath(rec.Destination));
+        var dest = rec.Destination!;
+        Assert.Equal(Path.Combine(s.Location, "20240514", "Shoot_0001.ARW"), dest);
+        Assert.Equal(File.ReadAllBytes(items[0].SourcePath), File.ReadAllBytes(dest));   // the raw itself is untouched
+        var d = Description(MetadataWriter.SidecarPath(dest));
         XNamespace mm = "http://ns.adobe.com/xap/1.0/mm/", xmp = "http://ns.adobe.com/xap/1.0/", dc = "http://purl.org/dc/elements/1.1/";
         Assert.Equal(("DSC00016.ARW", "3", "Ann Lee"),
                      ((string?)d.Attribute(mm + "PreservedFileName"), (string?)d.Attribute(xmp + "Rating"), d.Element(dc + "creator")?.Value));
