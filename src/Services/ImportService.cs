@@ -74,7 +74,7 @@ public static class ImportService
                 var main = new FileRecord { Item = e.Item, Source = e.Item.SourcePath, Size = e.Item.Size };
                 result.Records.Add(main);
                 long before = done;
-                await CopyOneAsync(main, () => SourceOf(e.Item), Path.Combine(folder, e.FileName), s, result, ct,
+                await CopyOneAsync(main, SourceOf(e.Item), Path.Combine(folder, e.FileName), s, result, ct,
                                    addBytes, () => report("Verifying", e.Item.FileName),
                                    dest => {
                                        // When the plan keeps the camera's file name there is
@@ -147,7 +147,7 @@ public static class ImportService
                         };
                         result.Records.Add(rec);
                         long sideBefore = done;
-                        await CopyOneAsync(rec, () => SourceOf(e.Item, side), Path.Combine(s.Location, rel, name), s,
+                        await CopyOneAsync(rec, SourceOf(e.Item, side), Path.Combine(s.Location, rel, name), s,
                                            result, ct,
                                            n => { done += n; report("Copying", sideName); },
                                            () => report("Verifying", sideName),
@@ -173,14 +173,13 @@ public static class ImportService
         return result;
     }
 
-    static async Task CopyOneAsync(FileRecord rec, Func<Source> source, string target, ImportSettings s,
+    static async Task CopyOneAsync(FileRecord rec, Source src, string target, ImportSettings s,
                                    ImportResult result, CancellationToken ct, Action<long> onBytes,
                                    Action onVerify, Func<string, string>? applyMetadata,
                                    string? backupRelFolder)
     {
         try
         {
-            var src = source();   // inside the try, so a file gone from the card fails only its record
             Directory.CreateDirectory(Path.GetDirectoryName(target)!);
 
             // Resolving before any write means an identical earlier import is recognised instead

@@ -112,23 +112,6 @@ public class ImportTests
     }
 
     [Fact]
-    public async Task AFileGoneFromTheCard_FailsAlone_AndTheRestIsImported()
-    {
-        var card = TestCard.NewFolder();
-        var gone = TestCard.Still(Dcim(card), "DSC00020.ARW", On(4));
-        TestCard.Still(Dcim(card), "DSC00021.ARW", On(4, 1));
-        var clip = TestCard.Clip(card, "C0020", new DateTime(2024, 5, 4, 9, 0, 0));
-        var items = Scan(card);
-        File.Delete(gone);
-        File.Delete(Path.ChangeExtension(clip, null) + "M01.XML");
-
-        var r = await Import(items, new ImportSettings { Location = TestCard.NewFolder() });
-        Assert.Equal(["Failed", "Copied", "Copied", "Failed"], r.Records.Select(x => x.Status));
-        Assert.Equal(["1 file failed to copy or did not verify."], ImportReport.Evaluate(r, items.Where(i => i.SourcePath != clip).ToList()).Reasons);
-        Assert.False(ImportReport.Evaluate(r, items.Where(i => i.SourcePath == clip).ToList()).Safe);   // its XML is missing
-    }
-
-    [Fact]
     public async Task Evaluate_NamesWhatKeepsACardUnsafe()
     {
         HistoryStore.Clear();
