@@ -491,18 +491,13 @@ public partial class MainViewModel : ObservableObject
     /// <summary>EXIF for every file, and a clip's own XML summary; a file that can't be read keeps none.</summary>
     public static void ReadMetadata(MediaItemViewModel item)
     {
+        var mtp = item.MtpDeviceId;
         try
         {
-            if (item.MtpDeviceId is { } mtp)
-            {
-                item.Info = ExifReader.Read(new MemoryStream(MtpService.ReadHeader(mtp, item.SourcePath)), item.Kind);
-                if (item.Kind == MediaKind.Video && item.Extras?.Xml is { } x)
-                    item.Video = VideoMetaReader.Parse(MtpService.ReadHeader(mtp, x.Path));
-                return;
-            }
-            item.Info = ExifReader.Read(item.SourcePath, item.Kind);
+            item.Info = mtp is null ? ExifReader.Read(item.SourcePath, item.Kind)
+                : ExifReader.Read(new MemoryStream(MtpService.ReadHeader(mtp, item.SourcePath)), item.Kind);
             if (item.Kind == MediaKind.Video && item.Extras?.Xml is { } xml)
-                item.Video = VideoMetaReader.Parse(File.ReadAllBytes(xml.Path));
+                item.Video = VideoMetaReader.Parse(mtp is null ? File.ReadAllBytes(xml.Path) : MtpService.ReadHeader(mtp, xml.Path));
         }
         catch { }
     }
