@@ -101,7 +101,7 @@ public sealed class ImportSettings
 
     /// <summary>
     /// Which media the importer takes from a card: <c>Both</c> (images + videos),
-    /// <c>ImagesOnly</c>, or <c>VideosOnly</c>.
+    /// <c>Photos</c> (images only), or <c>Videos</c> (videos only), the keys of <c>Naming.MediaFilters</c>.
     /// </summary>
     public string MediaFilter { get; set; } = "Both";
 
