@@ -23,9 +23,9 @@ public static class CardMerge
                 primary.Duplicates.Add(other);
                 folded++;
             }
-            // The count includes the primary. If Duplicates already held items from an earlier
-            // call, they are counted too.
-            primary.DuplicateBadge = $"On {primary.Duplicates.Count + 1} cards";
+            // Distinct cards, the primary's included, so two copies on one second card count
+            // once. If Duplicates already held items from an earlier call, their cards count too.
+            primary.DuplicateBadge = $"On {primary.Duplicates.Select(d => d.CardLabel).Append(primary.CardLabel).Distinct().Count()} cards";
         }
         return folded;
     }

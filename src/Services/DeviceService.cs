@@ -18,14 +18,14 @@ public sealed record SourceOption(string Label, string? RootPath, bool IsDevice,
 
     /// <summary>True when both options resolve to the same ingestible source:
     /// identical storage paths, and — for multi-selections — the same ticked cards
-    /// in the same order.</summary>
+    /// or devices in the same order.</summary>
     public bool SameAs(SourceOption? o) =>
         o is not null && !IsEmpty && RootPath == o.RootPath
             && MtpDeviceId == o.MtpDeviceId
             && (Members?.Count ?? 0) == (o.Members?.Count ?? 0)
             && (Members ?? Array.Empty<SourceOption>())
                 .Zip(o.Members ?? Array.Empty<SourceOption>())
-                .All(p => p.First.RootPath == p.Second.RootPath);
+                .All(p => p.First.RootPath == p.Second.RootPath && p.First.MtpDeviceId == p.Second.MtpDeviceId);
 
     /// <summary>Roots of the physical drives to eject once importing finishes:
     /// the selection itself for a single drive, or the distinct drives of a

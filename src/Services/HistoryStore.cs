@@ -72,10 +72,11 @@ public static class HistoryStore
 
     public static int Count { get { var i = Index; lock (Gate) return i.Count; } }
 
-    public static void Add(IEnumerable<HistoryRecord> records)
+    /// <summary>Returns why the file could not be written, or null.</summary>
+    public static string? Add(IEnumerable<HistoryRecord> records)
     {
         var list = records.ToList();
-        if (list.Count == 0) return;
+        if (list.Count == 0) return null;
         var index = Index;
         lock (Gate)
         {
@@ -88,8 +89,9 @@ public static class HistoryStore
                 // Appends one JSON object per line, never rewriting the file, so existing history
                 // stays intact.
                 File.AppendAllLines(FilePath, list.Select(r => JsonSerializer.Serialize(r)));
+                return null;
             }
-            catch { }
+            catch (Exception ex) { return ex.Message; }
         }
     }
 
@@ -97,6 +99,7 @@ public static class HistoryStore
     {
         // A fresh empty index replaces the old one rather than forcing a reload, so the deleted
         // file is not read back.
-        lock (Gate) { _index = []; try { File.Delete(FilePath); } catch { } }
+        // The index is emptied only once the file is gone, so a locked file keeps both.
+        lock (Gate) { try { File.Delete(FilePath); _index = []; } catch { } }
     }
 }

@@ -74,7 +74,7 @@ public static class ImportService
                 var main = new FileRecord { Item = e.Item, Source = e.Item.SourcePath, Size = e.Item.Size };
                 result.Records.Add(main);
                 long before = done;
-                await CopyOneAsync(main, SourceOf(e.Item), Path.Combine(folder, e.FileName), s, result, ct,
+                await CopyOneAsync(main, () => SourceOf(e.Item), Path.Combine(folder, e.FileName), s, result, ct,
                                    addBytes, () => report("Verifying", e.Item.FileName),
                                    dest => {
                                        // When the plan keeps the camera's file name there is
@@ -147,7 +147,7 @@ public static class ImportService
                         };
                         result.Records.Add(rec);
                         long sideBefore = done;
-                        await CopyOneAsync(rec, SourceOf(e.Item, side), Path.Combine(s.Location, rel, name), s,
+                        await CopyOneAsync(rec, () => SourceOf(e.Item, side), Path.Combine(s.Location, rel, name), s,
                                            result, ct,
                                            n => { done += n; report("Copying", sideName); },
                                            () => report("Verifying", sideName),
@@ -173,18 +173,22 @@ public static class ImportService
         return result;
     }
 
-    static async Task CopyOneAsync(FileRecord rec, Source src, string target, ImportSettings s,
+    static async Task CopyOneAsync(FileRecord rec, Func<Source> source, string target, ImportSettings s,
                                    ImportResult result, CancellationToken ct, Action<long> onBytes,
                                    Action onVerify, Func<string, string>? applyMetadata,
                                    string? backupRelFolder)
     {
         try
         {
+            // A file gone from the card since the scan fails here, alone, like any other copy.
+            var src = source();
             Directory.CreateDirectory(Path.GetDirectoryName(target)!);
 
             // Resolving before any write means an identical earlier import is recognised instead
-            // of being copied again under a new suffix.
-            var (dest, present) = ResolveDestination(src, target);
+            // of being copied again under a new suffix; the history also knows one whose JPEG was
+            // tagged in place and so changed size.
+            var earlier = HistoryStore.Find(rec.Item.HistoryKey);
+            var (dest, present) = ResolveDestination(src, target, earlier?.Destination);
             rec.Destination = dest;
 
             if (present)
@@ -196,7 +200,11 @@ public static class ImportService
                     await using (var input = src.Open())
                         rec.SourceHash = await FileHasher.HashStreamAsync(input, ct);
                     rec.DestHash = FileHasher.HashFileFromDisk(dest, ct);
-                    rec.Verified = rec.SourceHash == rec.DestHash;
+                    // A copy tagged since its import can't match the card; it counts as verified
+                    // when that import was, from the same card bytes.
+                    rec.Verified = new FileInfo(dest).Length != src.Length
+                        ? earlier is { Verified: true } && earlier.Hash == rec.SourceHash
+                        : rec.SourceHash == rec.DestHash;
                     if (!rec.Verified)
                     {
                         rec.Error = "a file with this name and size is already there but its checksum differs from the card";
@@ -235,11 +243,10 @@ public static class ImportService
             {
                 try
                 {
-                    long before = new FileInfo(dest).Length;
                     sidecar = applyMetadata(dest);
-                    // Edited JPEGs are re-hashed; video/audio hashes were taken before tagging
-                    if (sidecar == null && rec.Item.Kind == MediaKind.Jpeg
-                        && new FileInfo(dest).Length != before)
+                    // Edited JPEGs are re-hashed, since an edit can keep the length; video/audio
+                    // hashes were taken before tagging
+                    if (sidecar == null && rec.Item.Kind == MediaKind.Jpeg)
                         rec.FinalHash = FileHasher.HashFileFromDisk(dest, ct);
                 }
                 catch (Exception ex)
@@ -330,7 +337,7 @@ public static class ImportService
         }
     }
 
-    static (string Path, bool Present) ResolveDestination(Source src, string dest)
+    static (string Path, bool Present) ResolveDestination(Source src, string dest, string? earlier = null)
     {
         string dir = Path.GetDirectoryName(dest)!;
         string name = Path.GetFileNameWithoutExtension(dest);
@@ -344,9 +351,11 @@ public static class ImportService
 
             // A name is treated as the same file only when the size matches and the write times
             // are within 2 seconds, which allows for coarse timestamps on card file systems;
-            // anything else moves on to name-1, name-2 and so on.
-            if (fi.Length == src.Length
+            // anything else moves on to name-1, name-2 and so on. The name the history gives this
+            // very file is it, whatever its size now.
+            if ((fi.Length == src.Length
                 && Math.Abs((fi.LastWriteTimeUtc - src.WriteUtc).TotalSeconds) < 2)
+                || string.Equals(candidate, earlier, StringComparison.OrdinalIgnoreCase))
                 return (candidate, true);
 
             n++;

@@ -236,6 +236,6 @@ public static partial class LightroomService
         var psi = new ProcessStartInfo(exe) { UseShellExecute = false };
         if (catalog != null)
             psi.ArgumentList.Add(catalog);
-        Process.Start(psi);
+        Process.Start(psi)?.Dispose();
     }
 }

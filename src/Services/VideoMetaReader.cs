@@ -43,13 +43,13 @@ public static class VideoMetaReader
             if (int.TryParse(vl?.Attribute("numOfVerticalLine")?.Value, out var h)) m.Height = h;
 
             var ltc = Child(root, "LtcChangeTable");
-            // The frame-rate string is preferred; the timecode rate is only a fallback when that
-            // string is missing or unreadable.
-            double? fpsNum = ParseFps(m.Fps) ??
+            // The stored format rate is preferred, since Duration counts stored frames; the
+            // timecode rate is only a fallback when no rate string is readable.
+            double? fpsNum = ParseFps(vf?.Attribute("formatFps")?.Value ?? m.Fps) ??
                             (double.TryParse(ltc?.Attribute("tcFps")?.Value,
                                 CultureInfo.InvariantCulture, out var tf) ? tf : (double?)null);
 
-            // Duration is in frames of the clip's frame rate.
+            // Duration is in frames of the clip's stored (format) frame rate.
             if (long.TryParse(Child(root, "Duration")?.Attribute("value")?.Value, out var dur) &&
                 fpsNum is > 0)
                 m.DurationSeconds = dur / fpsNum.Value;

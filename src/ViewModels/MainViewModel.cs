@@ -627,13 +627,14 @@ public partial class MainViewModel : ObservableObject
                 ProgressValue = p.BytesTotal > 0 ? 100.0 * p.BytesDone / p.BytesTotal : 0;
             });
             var result = await Task.Run(() => ImportService.RunAsync(plan, s, progress, cts.Token, ConfirmDeleteAsync));
-            HistoryStore.Add(ImportReport.ToHistory(result));
+            var historyError = HistoryStore.Add(ImportReport.ToHistory(result));
             foreach (var r in result.Records.Where(r => r.Succeeded)) r.Item.AlreadyImported = true;
             HistoryCount = HistoryStore.Count;
             var safety = ImportReport.Evaluate(result, cardItems);
             var report = ImportReport.Write(result, safety, s, source?.Label ?? "");
 
             var notes = new List<string>();
+            if (historyError != null) notes.Add("The import history could not be saved: " + historyError);
             if (s.OpenFolderWhenDone)
                 notes.Add(result.FirstDestinationFolder is { } folder && Directory.Exists(folder)
                     ? Open("explorer.exe", "\"" + folder + "\"") ?? "Opened " + folder
@@ -817,7 +818,7 @@ public partial class MainViewModel : ObservableObject
                 "Import Media Pro", MessageBoxButton.YesNo, MessageBoxImage.Question, MessageBoxResult.No) != MessageBoxResult.Yes)
             return;
         HistoryStore.Clear();
-        foreach (var i in Items) i.AlreadyImported = false;
+        MarkHistory(Items, newFilesOnly: false);
         HistoryCount = HistoryStore.Count;
     }
 

@@ -19,7 +19,7 @@ namespace ImportMediaPro.Views
 
         // Releases this shoot's handles on the card before an eject or format.
         private readonly Func<Task>? _beforeEject;
-        private bool _released;     // the release runs once, whichever of Eject/Format gets there first
+        private Task? _released;    // the release runs once, whichever of Eject/Format gets there first
 
         // Cards that may be formatted from here, captured up front. Empty unless the import was safe.
         private readonly List<FormatTarget> _formatTargets;
@@ -70,8 +70,9 @@ namespace ImportMediaPro.Views
             else if (r.Deleted > 0 || r.DeleteErrors.Count > 0)
                 lines.Add($"Originals deleted   {r.Deleted}");
             // The custom format needs its colon escaped. 75 seconds shows as "1:15". Past an hour
-            // the hours are dropped.
-            lines.Add($"Time                {r.Finished - r.Started:m\\:ss}");
+            // the hours lead, as in "1:02:05".
+            var took = r.Finished - r.Started;
+            lines.Add($"Time                {took.ToString(took.TotalHours >= 1 ? @"h\:mm\:ss" : @"m\:ss")}");
             Stats.Text = string.Join("\n", lines);
 
             // Problems and post-copy failures together — both explain why a card might not be clear.
@@ -122,11 +123,10 @@ namespace ImportMediaPro.Views
         // user presses first.
         private async Task ReleaseCardOnce()
         {
-            // The flag is set before the await. A second click during the release returns at once
-            // and does not start another release.
-            if (_released || _beforeEject == null) return;
-            _released = true;
-            await _beforeEject();
+            // The task is kept before the await. A second click during the release waits for the
+            // same release and does not start another.
+            if (_beforeEject == null) return;
+            await (_released ??= _beforeEject());
         }
 
         /// <summary>
@@ -203,7 +203,9 @@ namespace ImportMediaPro.Views
         {
             // Eject is disabled and left that way after success. It is re-enabled only on failure.
             if (_drivesToEject.Count == 0) return;
-            EjectButton.IsEnabled = false;
+            // Format waits too: a card mid-eject is not formatted.
+            bool formatWas = FormatButton.IsEnabled;
+            EjectButton.IsEnabled = FormatButton.IsEnabled = false;
 
             try
             {
@@ -223,6 +225,7 @@ namespace ImportMediaPro.Views
                 EjectStatus.Foreground = (Brush)FindResource("DrRed");
                 EjectStatus.Text = "Could not eject: " + ex.Message;
                 ((Button)EjectButton).IsEnabled = true;
+                ((Button)FormatButton).IsEnabled = formatWas;
             }
         }
 

@@ -118,12 +118,15 @@ public partial class ReportWindow : Window
             .FirstOrDefault(l => l.StartsWith("Destination ", StringComparison.Ordinal))?["Destination ".Length..].Trim();
         string csv = Path.ChangeExtension(txt, ".csv");
         CsvButton.IsEnabled = File.Exists(csv);
-        // No CSV leaves an empty grid, not an error; the summary still shows what the text holds.
-        _rows = File.Exists(csv) ? ReadCsv(csv, verifyOn) : new List<ReportRow>();
+        // No CSV, or one another program holds locked, leaves an empty grid, not an error; the
+        // summary still shows what the text holds.
+        try { _rows = File.Exists(csv) ? ReadCsv(csv, verifyOn) : new List<ReportRow>(); }
+        catch (IOException) { _rows = new List<ReportRow>(); }
         // Rows hold full paths, which would repeat the destination on every line —
         // hand the grid the part that differs. Rows from elsewhere stay as they are.
+        // Matched up to a separator, so a sibling folder whose name merely starts the same stays whole.
         if (!string.IsNullOrEmpty(dest))
-            _rows = _rows.Select(r => r.Destination.StartsWith(dest, StringComparison.OrdinalIgnoreCase)
+            _rows = _rows.Select(r => r.Destination.StartsWith(Path.EndsInDirectorySeparator(dest) ? dest : dest + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)
                 ? r with { Destination = Path.GetRelativePath(dest, r.Destination) } : r).ToList();
         ApplyFilter();
     }

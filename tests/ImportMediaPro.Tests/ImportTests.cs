@@ -112,6 +112,36 @@ public class ImportTests
     }
 
     [Fact]
+    public async Task AJpegTaggedSinceItsImport_IsKnownByTheHistory_NotCopiedAgain()
+    {
+        var card = TestCard.NewFolder();
+        TestCard.Still(Dcim(card), "DSC00006.JPG", On(6));
+        var items = Scan(card);
+        var s = new ImportSettings { Location = TestCard.NewFolder() };
+        var first = await Import(items, s);
+        HistoryStore.Add(ImportReport.ToHistory(first));
+        string dest = first.Records[0].Destination!;
+        // Tagging in place rewrites the JPEG: another length, the same dates.
+        TestCard.Write(dest, [.. File.ReadAllBytes(dest), 0], File.GetLastWriteTime(dest));
+
+        var again = await Import(items, s);
+        Assert.Equal(("Already present", true, dest), (again.Records[0].Status, again.Records[0].Verified, again.Records[0].Destination));
+    }
+
+    [Fact]
+    public async Task AFileGoneFromTheCardSinceTheScan_FailsAlone_AndTheRestIsCopied()
+    {
+        var card = TestCard.NewFolder();
+        TestCard.Still(Dcim(card), "DSC00007.JPG", On(7));
+        TestCard.Still(Dcim(card), "DSC00008.JPG", On(7, 1));
+        var items = Scan(card);
+        File.Delete(items[0].SourcePath);
+
+        var r = await Import(items, new ImportSettings { Location = TestCard.NewFolder() });
+        Assert.Equal(("Failed", "Copied"), (r.Records.Single(x => x.Item == items[0]).Status, r.Records.Single(x => x.Item == items[1]).Status));
+    }
+
+    [Fact]
     public async Task Evaluate_NamesWhatKeepsACardUnsafe()
     {
         HistoryStore.Clear();
