@@ -349,10 +349,10 @@ public static class ImportService
             var fi = new FileInfo(candidate);
             if (!fi.Exists) return (candidate, false);
 
-            // A name is treated as the same file only when the size matches and the write times
-            // are within 2 seconds, which allows for coarse timestamps on card file systems;
-            // anything else moves on to name-1, name-2 and so on. The name the history gives this
-            // very file is it, whatever its size now.
+            // A name is treated as the same file when the size matches and the write times are
+            // within 2 seconds, which allows for coarse timestamps on card file systems, or when
+            // the history gave this very file that name, whatever its size now; anything else
+            // moves on to name-1, name-2 and so on.
             if ((fi.Length == src.Length
                 && Math.Abs((fi.LastWriteTimeUtc - src.WriteUtc).TotalSeconds) < 2)
                 || string.Equals(candidate, earlier, StringComparison.OrdinalIgnoreCase))
