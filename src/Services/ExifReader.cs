@@ -53,16 +53,16 @@ public static class ExifReader
         if (sub is not null && sub.TryGetDateTime(ExifDirectoryBase.TagDateTimeOriginal, out var taken))
         {
             // e.g. SubSecTimeOriginal = "08" => 0.08 s
-            if (int.TryParse(sub.GetString(ExifDirectoryBase.TagSubsecondTimeOriginal)?.Trim(), out int sub2))
+            if (int.TryParse(sub.GetString(ExifDirectoryBase.TagSubsecondTimeOriginal)?.Trim(), out int subsecond))
             {
                 // The digit count sets the scale: "08" is 8/100 = 0.08 s, i.e. 800000 ticks, while
                 // "8" would be 0.8 s.
                 int digits = sub.GetString(ExifDirectoryBase.TagSubsecondTimeOriginal)!.Trim().Length;
-                taken = taken.AddTicks((long)(sub2 / Math.Pow(10, digits) * 1e7));
+                taken = taken.AddTicks((long)(subsecond / Math.Pow(10, digits) * 1e7));
             }
             info.ShotDate = taken;
         }
-        else if (ifd0 is not null && ifd0.TryGetDateTime(306, out var modified)) // DateTime
+        else if (ifd0 is not null && ifd0.TryGetDateTime(ExifDirectoryBase.TagDateTime, out var modified))
         {
             info.ShotDate = modified;
         }

@@ -55,11 +55,11 @@ public static partial class LightroomService
     {
         get
         {
-            var dev = Environment.GetEnvironmentVariable("IMPORTMEDIAPRO_LRQUEUE");
+            var folder = Environment.GetEnvironmentVariable("IMPORTMEDIAPRO_LRQUEUE");
             // An empty variable is treated like an unset one, so the default folder is used.
-            return string.IsNullOrEmpty(dev)
+            return string.IsNullOrEmpty(folder)
                 ? Path.Combine(AppData, "ImportMediaPro", "lightroom-queue")
-                : dev;
+                : folder;
         }
     }
 

@@ -9,7 +9,7 @@ namespace ImportMediaPro.Services;
 /// </summary>
 public static class MediaScanner
 {
-    private static readonly EnumerationOptions Enum = new()
+    private static readonly EnumerationOptions ScanOptions = new()
     {
         RecurseSubdirectories = true,
         IgnoreInaccessible = true,
@@ -38,7 +38,7 @@ public static class MediaScanner
         var all = new List<ScannedFile>();
         foreach (var r in roots)
         {
-            foreach (var fi in new DirectoryInfo(r).EnumerateFiles("*", Enum))
+            foreach (var fi in new DirectoryInfo(r).EnumerateFiles("*", ScanOptions))
             {
                 // Checked per file, so cancelling stops mid-folder, not just between roots.
                 ct.ThrowIfCancellationRequested();

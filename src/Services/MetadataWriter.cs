@@ -90,7 +90,7 @@ public static class MetadataWriter
         {
             // Timestamps are read before rewriting, because the re-encode and rename would
             // otherwise replace them.
-            var times = (File.GetCreationTimeUtc(path), File.GetLastWriteTimeUtc(path));
+            var times = (Created: File.GetCreationTimeUtc(path), Written: File.GetLastWriteTimeUtc(path));
             using (var input = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read))
             {
                 var decoder = new JpegBitmapDecoder(input, BitmapCreateOptions.PreservePixelFormat, BitmapCacheOption.None);
@@ -111,8 +111,8 @@ public static class MetadataWriter
             // Same directory, so the rename is atomic: readers never see a
             // half-written (or truncated) file.
             File.Move(tmp, path, overwrite: true);
-            File.SetCreationTimeUtc(path, times.Item1);
-            File.SetLastWriteTimeUtc(path, times.Item2);
+            File.SetCreationTimeUtc(path, times.Created);
+            File.SetLastWriteTimeUtc(path, times.Written);
             return true;
         }
         catch

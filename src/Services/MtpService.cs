@@ -44,8 +44,8 @@ public static class MtpService
                     continue; // mass-storage protocol — same reason
                 // A blank friendly name falls back to the model; if both are null the label is
                 // just " (USB camera)".
-                var raw = string.IsNullOrWhiteSpace(info.FriendlyName) ? info.Model : info.FriendlyName;
-                rows.Add(new SourceOption($"{raw?.Trim()} (USB camera)", null, true, false, d.DeviceId));
+                var name = string.IsNullOrWhiteSpace(info.FriendlyName) ? info.Model : info.FriendlyName;
+                rows.Add(new SourceOption($"{name?.Trim()} (USB camera)", null, true, false, d.DeviceId));
             }
             catch { /* the camera vanished between enumeration and us */ }
         }
