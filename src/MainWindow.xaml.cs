@@ -42,7 +42,7 @@ public partial class MainWindow : Window
         {
             // The window handle exists only once loaded, so the message hook is added here and not
             // in the constructor.
-            var src = HwndSource.FromHwnd(new System.Windows.Interop.WindowInteropHelper(this).Handle);
+            var src = HwndSource.FromHwnd(new WindowInteropHelper(this).Handle);
             src?.AddHook(WndProc);
             _vm.RefreshDevicesAsync();
         };
@@ -116,9 +116,9 @@ public partial class MainWindow : Window
     private void WarningPopup_Opened(object? sender, EventArgs e)
     {
         // Measures the content so the right-aligned panel can be offset to the chip's right edge.
-        if (sender is not Popup { Child: FrameworkElement content }) return;
+        if (sender is not Popup { Child: FrameworkElement content } popup) return;
         content.Measure(new Size(double.PositiveInfinity, double.PositiveInfinity));
-        ((Popup)sender).HorizontalOffset = WarningChip.ActualWidth - content.DesiredSize.Width;
+        popup.HorizontalOffset = WarningChip.ActualWidth - content.DesiredSize.Width;
     }
 
     private void CheckSelected_Click(object sender, RoutedEventArgs e)

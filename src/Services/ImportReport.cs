@@ -135,7 +135,7 @@ public static class ImportReport
             x.Append("  <hash>\n");
             // Paths use forward slashes and are relative to the manifest's root, so the list stays
             // valid if the drive is mounted elsewhere.
-            x.Append($"    <{"file"}>{Esc(Path.GetRelativePath(root, path).Replace('\\', '/'))}</file>\n");
+            x.Append($"    <file>{Esc(Path.GetRelativePath(root, path).Replace('\\', '/'))}</file>\n");
             x.Append($"    <size>{fi.Length}</size>\n");
             // Dates are converted to UTC with a trailing Z and the invariant culture, so the text
             // does not vary with the machine's time zone or locale.

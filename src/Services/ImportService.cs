@@ -263,7 +263,7 @@ public static class ImportService
 
             if (backupRelFolder != null)
             {
-                string bTarget = Path.Combine(s.CopiesLocation!, backupRelFolder, Path.GetFileName(dest));
+                string bTarget = Path.Combine(s.CopiesLocation, backupRelFolder, Path.GetFileName(dest));
                 Directory.CreateDirectory(Path.GetDirectoryName(bTarget)!);
                 var bSource = FromDisk(dest);
                 var (bDest, bPresent) = ResolveDestination(bSource, bTarget);

@@ -147,7 +147,7 @@ public static partial class Naming
     public static bool Includes(string mediaFilter, MediaKind kind) => mediaFilter switch
     {
         "Photos" => kind != MediaKind.Video,
-        VideoSubfolder => kind == MediaKind.Video,
+        "Videos" => kind == MediaKind.Video,
         _ => true,
     };
 

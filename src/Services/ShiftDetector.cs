@@ -108,9 +108,8 @@ public static class ShiftDetector
 
     private static ShiftSet Classify(List<ShiftShot> run, string type)
     {
-        var counts = PixelShiftCounts;
         // Only 4, 8, 16 or 32 frames count; a run of 12 is not alignable.
-        bool alignable = counts.Contains(run.Count);
+        bool alignable = PixelShiftCounts.Contains(run.Count);
 
         switch (type)
         {

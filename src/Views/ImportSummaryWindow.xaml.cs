@@ -85,9 +85,8 @@ namespace ImportMediaPro.Views
             FolderButton.IsEnabled = _folder != null && Directory.Exists(_folder);
 
             EjectButton.Visibility = drivesToEject.Count > 0 ? Visibility.Visible : Visibility.Collapsed;
-            // The casts give Content a Button type whatever the generated field type is. A single
-            // card keeps the XAML label.
-            if (drivesToEject.Count > 1) ((Button)EjectButton).Content = $"Eject {drivesToEject.Count} Cards";
+            // A single card keeps the XAML label.
+            if (drivesToEject.Count > 1) EjectButton.Content = $"Eject {drivesToEject.Count} Cards";
 
             // Cards are only offered for formatting when the import was judged safe.
             _formatTargets = safety.Safe
@@ -96,7 +95,7 @@ namespace ImportMediaPro.Views
             // With no drive that FormatService.Capture accepts, the Format button stays hidden
             // even when the import was safe.
             FormatButton.Visibility = _formatTargets.Count > 0 ? Visibility.Visible : Visibility.Collapsed;
-            if (_formatTargets.Count > 1) ((Button)FormatButton).Content = $"Format {_formatTargets.Count} Cards…";
+            if (_formatTargets.Count > 1) FormatButton.Content = $"Format {_formatTargets.Count} Cards…";
 
             // Extra notes from the import go in the status line.
             if (notes != null && notes.Count > 0)
@@ -158,7 +157,7 @@ namespace ImportMediaPro.Views
                     "Format card", MessageBoxButton.YesNo, MessageBoxImage.Warning, MessageBoxResult.No) != MessageBoxResult.Yes)
                 return;
 
-            ((Button)FormatButton).IsEnabled = ((Button)EjectButton).IsEnabled = false;
+            FormatButton.IsEnabled = EjectButton.IsEnabled = false;
             EjectStatus.Foreground = (Brush)FindResource("DrText");
             EjectStatus.Text = "Formatting…";
 
@@ -191,11 +190,11 @@ namespace ImportMediaPro.Views
             }
             finally
             {
-                ((Button)FormatButton).IsEnabled = !allOk;   // a card that failed is still worth another go
+                FormatButton.IsEnabled = !allOk;   // a card that failed is still worth another go
                 // After a full success the button is hidden for good. Any failure, including an
                 // exception, leaves it enabled for a retry.
                 if (allOk) FormatButton.Visibility = Visibility.Collapsed;
-                ((Button)EjectButton).IsEnabled = _drivesToEject.Count > 0;
+                EjectButton.IsEnabled = _drivesToEject.Count > 0;
             }
         }
 
@@ -224,8 +223,8 @@ namespace ImportMediaPro.Views
             {
                 EjectStatus.Foreground = (Brush)FindResource("DrRed");
                 EjectStatus.Text = "Could not eject: " + ex.Message;
-                ((Button)EjectButton).IsEnabled = true;
-                ((Button)FormatButton).IsEnabled = formatWas;
+                EjectButton.IsEnabled = true;
+                FormatButton.IsEnabled = formatWas;
             }
         }
 

@@ -68,7 +68,7 @@ public partial class ReportWindow : Window
     /// </summary>
     public static string? LatestReport(string destination)
     {
-        string dir = Path.Combine(destination, "Import Reports");
+        string dir = Path.Combine(destination, ImportReport.FolderName);
         if (!Directory.Exists(dir)) return null;
         return Directory.EnumerateFiles(dir, "Import *.txt")
             .OrderByDescending(ParseWhen).ThenByDescending(p => p).FirstOrDefault();
