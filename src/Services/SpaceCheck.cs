@@ -15,7 +15,7 @@ public static class SpaceCheck
         public bool Enough => Free >= Needed + Margin;
     }
 
-    public const long Margin = 1L << 30;   // 1 GiB de coussin
+    public const long Margin = 1L << 30;   // 1 GiB of headroom
 
     /// <summary>drive → what will be written</summary>
     public static List<DriveNeed> Compute(IEnumerable<(string target, long bytes)> targets)
@@ -33,7 +33,6 @@ public static class SpaceCheck
         var result = new List<DriveNeed>();
         foreach (var (drive, needed) in need)
         {
-            // lecteur illisible → espace considéré illimité
             long free;
             // An unreadable drive gets long.MaxValue free, so Enough is true and it never blocks.
             try { free = new DriveInfo(drive).AvailableFreeSpace; } catch { free = long.MaxValue; }
